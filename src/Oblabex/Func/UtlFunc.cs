@@ -157,7 +157,7 @@ namespace Oblabex.Func
             if (p[x - 1] == '\\')
                 Directory.CreateDirectory(p);
             else
-                Directory.CreateDirectory(p.Substring(0, p.LastIndexOf('\\')));
+                Directory.CreateDirectory(p.Substring(0, p.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar })));
         }
 
         public static string fstrcat(string p, string q)
