@@ -17,9 +17,10 @@ namespace pgPackExpanderNet
 
         private void button_exit_Click(object sender, EventArgs e)
         {
-            if (args != null)
+            if (this.backgroundWorker1.IsBusy)
             {
                 this.backgroundWorker1.CancelAsync();
+                return;
             }
             this.Close();
         }
