@@ -35,7 +35,7 @@ namespace pgPackExpanderNet
             this.Height += 38;
             args = new MyBackgroundWorkerArgs();
             args.Init();
-            if (!args.Check_local_packed() && !args.Check_resource())
+            if (!args.Check_local_packed() && !args.Check_local_zip() && !args.Check_resource())
             {
                 MessageBox.Show(args.Err);
                 return;
