@@ -73,22 +73,33 @@ namespace pgPackExpanderNet.Tests
             Assert.Equal("installer", File.ReadAllText(Path.Combine(folder, "Autorun", "autorun.exe")));
         }
 
-        [Fact]
-        public void Run_expands_the_pack_beside_the_exe_and_a_second_pass_rewrites_nothing()
+        /// <summary>A file changed but left with the pack's write time is not written again.</summary>
+        internal static void AssertRerunRewritesNothing(string folder, Action rerun)
+        {
+            string readme = Path.Combine(folder, "readme.txt");
+            File.WriteAllText(readme, "kept");
+            File.SetLastWriteTime(readme, Stamp);
+            rerun();
+            Assert.Equal("kept", File.ReadAllText(readme));
+        }
+
+        /// <summary>Init and Check_local_packed, as Run starts, with a pack beside the exe.</summary>
+        MyBackgroundWorkerArgs StartWithPackBesideExe()
         {
             Pack(MakeFolder(Work), besidePak);
             MyBackgroundWorkerArgs args = new MyBackgroundWorkerArgs();
             args.Init();
             Assert.True(args.Check_local_packed());
+            return args;
+        }
 
+        [Fact]
+        public void Run_expands_the_pack_beside_the_exe_and_a_second_pass_rewrites_nothing()
+        {
+            MyBackgroundWorkerArgs args = StartWithPackBesideExe();
             Expand(args);
             AssertExpanded(desktopFolder);
-
-            string readme = Path.Combine(desktopFolder, "readme.txt");
-            File.WriteAllText(readme, "kept");
-            File.SetLastWriteTime(readme, Stamp);
-            Expand(args);
-            Assert.Equal("kept", File.ReadAllText(readme));
+            AssertRerunRewritesNothing(desktopFolder, () => Expand(args));
         }
 
         [Fact]
@@ -103,10 +114,7 @@ namespace pgPackExpanderNet.Tests
         [Fact]
         public void Exit_during_a_run_removes_the_destination_folder()
         {
-            Pack(MakeFolder(Work), besidePak);
-            MyBackgroundWorkerArgs args = new MyBackgroundWorkerArgs();
-            args.Init();
-            Assert.True(args.Check_local_packed());
+            MyBackgroundWorkerArgs args = StartWithPackBesideExe();
             args.OnExecute(new AFilePackReader(args.Src), 0);
             Assert.True(Directory.Exists(desktopFolder));
 

@@ -92,12 +92,7 @@ namespace pgPackExpanderNet.Tests
             AFileReader reader = new AFileReader(folder);
             ExpandTests.Expand(args, reader);
             ExpandTests.AssertExpanded(des);
-
-            string readme = Path.Combine(des, "readme.txt");
-            File.WriteAllText(readme, "kept");
-            File.SetLastWriteTime(readme, ExpandTests.Stamp);
-            ExpandTests.Expand(args, reader);
-            Assert.Equal("kept", File.ReadAllText(readme));
+            ExpandTests.AssertRerunRewritesNothing(des, () => ExpandTests.Expand(args, reader));
         }
     }
 }
