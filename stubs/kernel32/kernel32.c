@@ -65,26 +65,18 @@ static void set_filetime(FILETIME *ft, uint64_t ticks)
     ft->dwHighDateTime = (uint32_t)(ticks >> 32);
 }
 
-/* Days from 1970-01-01 to the given date of the proleptic Gregorian calendar. */
-static int64_t days_from_civil(int64_t y, unsigned m, unsigned d)
-{
-    int64_t era;
-    unsigned yoe, doy, doe;
-    y -= m <= 2;
-    era = (y >= 0 ? y : y - 399) / 400;
-    yoe = (unsigned)(y - era * 400);
-    doy = (153 * (m + (m > 2 ? -3 : 9)) + 2) / 5 + d - 1;
-    doe = yoe * 365 + yoe / 4 - yoe / 100 + doy;
-    return era * 146097 + (int64_t)doe - 719468;
-}
-
 /* date: day in bits 0-4, month 5-8, years since 1980 9-15; time: seconds/2 in bits 0-4,
  * minutes 5-10, hours 11-15. Gives the same wall-clock time as a FILETIME. */
 int DosDateTimeToFileTime(uint16_t date, uint16_t time, FILETIME *ft)
 {
-    int64_t days = days_from_civil(1980 + (date >> 9), (date >> 5) & 0x0F, date & 0x1F);
-    int64_t secs = days * 86400 + (time >> 11) * 3600 + ((time >> 5) & 0x3F) * 60 + (time & 0x1F) * 2;
-    set_filetime(ft, (uint64_t)(secs + SECONDS_1601_TO_1970) * TICKS_PER_SECOND);
+    struct tm tm = {0};
+    tm.tm_year = 80 + (date >> 9);
+    tm.tm_mon = ((date >> 5) & 0x0F) - 1;
+    tm.tm_mday = date & 0x1F;
+    tm.tm_hour = time >> 11;
+    tm.tm_min = (time >> 5) & 0x3F;
+    tm.tm_sec = (time & 0x1F) * 2;
+    set_filetime(ft, (uint64_t)((int64_t)timegm(&tm) + SECONDS_1601_TO_1970) * TICKS_PER_SECOND);
     return 1;
 }
 

@@ -16,13 +16,13 @@ namespace pgPackExpanderNet.Tests
     {
         internal static readonly string ExeDir = Path.GetDirectoryName(typeof(MyBackgroundWorkerArgs).Assembly.Location);
         internal static readonly DateTime Stamp = new DateTime(2020, 1, 2, 3, 4, 6, DateTimeKind.Local);
-        internal readonly string Work = Path.Combine(Path.GetTempPath(), "pgPackTests-" + Guid.NewGuid().ToString("N"));
+        readonly string work = Path.Combine(Path.GetTempPath(), "pgPackTests-" + Guid.NewGuid().ToString("N"));
         readonly string desktopFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "SolnorelCD");
         readonly string besidePak = Path.Combine(ExeDir, "SolnorelCD.pak");
 
         public void Dispose()
         {
-            foreach (string dir in new[] { Work, desktopFolder })
+            foreach (string dir in new[] { work, desktopFolder })
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             File.Delete(besidePak);
         }
@@ -60,7 +60,7 @@ namespace pgPackExpanderNet.Tests
 
         static void Expand(MyBackgroundWorkerArgs args)
         {
-            AFileIO pack = args.Fr == null ? new AFilePackReader(args.Src) : new AFilePackReader(args.Fr, args.Src);
+            AFileIO pack = new AFilePackReader(args.Src);
             Expand(args, pack);
             pack.Close();
         }
@@ -86,7 +86,7 @@ namespace pgPackExpanderNet.Tests
         /// <summary>Init and Check_local_packed, as Run starts, with a pack beside the exe.</summary>
         MyBackgroundWorkerArgs StartWithPackBesideExe()
         {
-            Pack(MakeFolder(Work), besidePak);
+            Pack(MakeFolder(work), besidePak);
             MyBackgroundWorkerArgs args = new MyBackgroundWorkerArgs();
             args.Init();
             Assert.True(args.Check_local_packed());
@@ -131,7 +131,7 @@ namespace pgPackExpanderNet.Tests
             try
             {
                 File.WriteAllText(ini, "[data]\npak=SolnorelCD.zip\nrun=Autorun\\autorun.exe\n");
-                string pak = Pack(MakeFolder(Work), Path.Combine(Work, "SolnorelCD.pak"));
+                string pak = Pack(MakeFolder(work), Path.Combine(work, "SolnorelCD.pak"));
                 using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
                     archive.CreateEntryFromFile(pak, "SolnorelCD-20180710.pak");
                 MyBackgroundWorkerArgs args = new MyBackgroundWorkerArgs();
