@@ -19,24 +19,34 @@ namespace pgPackExpanderNet.Tests
         }
 
         [Fact]
-        public void Identical_files_are_packed_once_and_both_read_back_whole()
+        public void Identical_files_are_packed_once_and_all_read_back_whole()
         {
             string folder = Path.Combine(work, "dup");
-            string text = new string('x', 5000);
+            string text = new string('x', 4999) + "y";
             ExpandTests.WriteFile(Path.Combine(folder, "a.txt"), text);
             ExpandTests.WriteFile(Path.Combine(folder, "sub", "b.txt"), text);
-            string pak = ExpandTests.Pack(folder, AFilePackWriter.calcPackFileName(folder));
+            // Same size and date, the same bytes in another order: not a duplicate.
+            ExpandTests.WriteFile(Path.Combine(folder, "c.txt"), "y" + new string('x', 4999));
+            string pak = AFilePackWriter.calcPackFileName(folder);
+            File.WriteAllBytes(pak, new byte[4 * text.Length]);
+            ExpandTests.Pack(folder, pak);
 
-            Assert.True(new FileInfo(pak).Length < 2 * text.Length);
+            Assert.True(new FileInfo(pak).Length < 3 * text.Length);
             AFilePackReader reader = new AFilePackReader(pak);
-            Assert.Equal(2, reader.Count());
-            for (int i = 0; i < 2; i++)
+            Assert.Equal(3, reader.Count());
+            for (int i = 0; i < 3; i++)
             {
                 string copy = Path.Combine(work, "copy" + i);
                 reader.copy(i, copy);
-                Assert.Equal(text, File.ReadAllText(copy));
+                Assert.Equal(File.ReadAllText(reader.getFile(i)), File.ReadAllText(copy));
             }
             reader.Close();
+        }
+
+        [Fact]
+        public void A_pack_that_cannot_be_opened_throws_at_once()
+        {
+            Assert.Throws<DirectoryNotFoundException>(() => new AFilePackWriter(Path.Combine(work, "none", "x.pak"), work));
         }
 
         /// <summary>A version-1 pack: 20-byte headers with DOS dates, one entry per name.</summary>

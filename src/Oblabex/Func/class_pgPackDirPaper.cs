@@ -25,14 +25,17 @@ namespace Oblabex.Func
             m_folder = folder;
             try
             {
-                m_fw = new FileStream(packfile, FileMode.OpenOrCreate, FileAccess.Write);
+                m_fw = new FileStream(packfile, FileMode.Create, FileAccess.Write);
                 _header_file_packer_writer x = new _header_file_packer_writer();
                 x.init_as_sof();
                 x.writeData(m_fw, null);
             }
             catch
             {
+                if (m_fw != null)
+                    m_fw.Close();
                 m_fw = null;
+                throw;
             }
         }
 

@@ -13,6 +13,7 @@ namespace Oblabex.Func
         UInt32 fileSize;	// Size of file (bytes)
         Int64 fileDate;	// Last modification date of file
         UInt32 fileSum;
+        byte[] digest;	// SHA-256 of the data: the sum alone matches the same bytes in another order
         UInt32 index;
         public UInt32 headerPos;
 
@@ -45,6 +46,7 @@ namespace Oblabex.Func
                 ss += p[i];
             }
             fileSum = ss;
+            digest = System.Security.Cryptography.SHA256.Create().ComputeHash(p, 0, (int)s);
         }
 
         public bool isEqual(_ZRecord p)
@@ -54,6 +56,8 @@ namespace Oblabex.Func
             if (fileDate != p.fileDate)
                 return false;
             if (fileSum != p.fileSum)
+                return false;
+            if (!digest.SequenceEqual(p.digest))
                 return false;
             return true;
         }
