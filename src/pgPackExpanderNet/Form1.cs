@@ -38,6 +38,9 @@ namespace pgPackExpanderNet
             if (!args.Check_local_packed() && !args.Check_local_zip() && !args.Check_resource())
             {
                 MessageBox.Show(args.Err);
+                this.Height -= 38;
+                this.button_run.Text = "実行";
+                args = null;
                 return;
             }
 
