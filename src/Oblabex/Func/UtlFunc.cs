@@ -92,6 +92,11 @@ namespace Oblabex.Func
                         StringBuilder env = new StringBuilder(256);
                         UInt32 reg;
                         reg = GetEnvironmentVariable(path.Substring(sp + 1, ep - sp - 1), env, (UInt32)env.Capacity);
+                        if (reg > env.Capacity)
+                        {
+                            env = new StringBuilder((int)reg);
+                            reg = GetEnvironmentVariable(path.Substring(sp + 1, ep - sp - 1), env, (UInt32)env.Capacity);
+                        }
                         if (reg > 0)
                         {
                             path = path.Substring(0, sp) + env.ToString() + path.Substring(ep + 1);
