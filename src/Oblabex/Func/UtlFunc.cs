@@ -116,13 +116,6 @@ namespace Oblabex.Func
     /// </summary>
     class DirHandler
     {
-        [StructLayout(LayoutKind.Sequential)]
-        public struct UFILETIME
-        {
-            public uint dwLowDateTime;
-            public uint dwHighDateTime;
-        }
-
         [DllImport("kernel32", SetLastError = true)]
         static extern int DosDateTimeToFileTime(UInt16 dateValue, UInt16 timeValue, out UFILETIME fileTime);
 
