@@ -40,7 +40,7 @@ namespace Oblabex.Func
             fileSize = s;
             fileDate = d;
             headerPos = pos;
-            UInt32 ss = (UInt32)0;
+            UInt32 ss = 0;
             for (UInt32 i = 0; i < s; i++)
             {
                 ss += p[i];
@@ -86,7 +86,7 @@ namespace Oblabex.Func
             m_tbl = new ArrayList[256];
             m_count = 0;
             m_pos = _header_file_packer.Sizeof_header_V2();
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < m_tbl.Length; i++)
             {
                 m_tbl[i] = new ArrayList();
             }
@@ -249,7 +249,7 @@ namespace Oblabex.Func
 
         public bool isShortcutRoot(_header_file_packer h)
         {
-            if ((Int64)h.shortcutPos != headerPos)
+            if (h.shortcutPos != headerPos)
                 return false;
             return true;
         }
