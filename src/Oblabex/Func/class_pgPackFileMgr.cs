@@ -97,7 +97,7 @@ namespace Oblabex.Func
             return m_count;
         }
 
-        public _ZRecord check(UInt32 fileSize, Int64 fileDate, byte[] data, UInt32 datalen, UInt32 datalen2)
+        public _ZRecord check(UInt32 fileSize, Int64 fileDate, byte[] data, UInt32 entryLen, UInt32 shortcutLen)
         {
             _ZRecord x = new _ZRecord(m_count);
             x.init(fileSize, fileDate, data, m_pos);
@@ -110,14 +110,14 @@ namespace Oblabex.Func
                 if (z.isEqual(x))
                 {
                     m_count++;
-                    m_pos += datalen2;
+                    m_pos += shortcutLen;
                     return z;
                 }
             }
 
             zz.Add(x);
             m_count++;
-            m_pos += datalen;
+            m_pos += entryLen;
 
             return null;
         }
