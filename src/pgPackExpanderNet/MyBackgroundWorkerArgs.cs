@@ -236,26 +236,25 @@ namespace pgPackExpanderNet
         /// </summary>
         public void OnExecute(Oblabex.Func.AFileIO reader, int i)
         {
-            string from;
-            string target = reader.getFile(i);
-            string file = target.Substring(this.Len);
+            string srcPath = reader.getFile(i);
+            string file = srcPath.Substring(this.Len);
             string baseDir = Path.GetFullPath(this.Des);
-            from = Path.GetFullPath(Path.Combine(baseDir, file));
-            if (!from.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
+            string dst = Path.GetFullPath(Path.Combine(baseDir, file));
+            if (!dst.StartsWith(baseDir, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
             // This is passed the file path itself, so the entry's parent folders exist before the
             // copy.
-            Oblabex.Func.DirHandler.createDirectory(from);
+            Oblabex.Func.DirHandler.createDirectory(dst);
             // Only entries that differ from the file already on disk are copied, so a rerun
             // rewrites changed files only.
-            if (reader.compare(i, from) != 0)
+            if (reader.compare(i, dst) != 0)
             {
-                reader.copy(i, from);
-                if (File.Exists(from))
+                reader.copy(i, dst);
+                if (File.Exists(dst))
                 {
-                    Oblabex.Func.DirHandler.checkWritable(from);
+                    Oblabex.Func.DirHandler.checkWritable(dst);
                 }
             }
         }
